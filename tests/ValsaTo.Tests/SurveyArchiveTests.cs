@@ -55,7 +55,7 @@ namespace ValsaTo.Tests
             Assert.Contains("<img src='/_layouts/15/images/AESurveyWebpart/Bar7.jpg' style='width:62px'", html);
             Assert.DoesNotContain("33.3%", html);
             Assert.DoesNotContain("class=AEQPresult", html);
-            Assert.Contains("Votes: 3", html);
+            Assert.Contains("<span class=AEQPtotal>Votes: 3</span>", html);
         }
 
         [Fact]
