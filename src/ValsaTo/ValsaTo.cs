@@ -34,6 +34,8 @@ namespace ValsaTo
         private bool trace = false;
         private SPWeb myWeb;
         private SPList logList;
+        private SPSite mySite;
+        private bool checkRootSite;
 
         private String quickPollListName = "";
         private bool resetLog = false;
@@ -172,7 +174,7 @@ namespace ValsaTo
             if (trace)
                 dmp += "<li><b>PRERENDER</b>";
 
-            bool checkRootSite = false;
+            checkRootSite = false;
             quickPollListName = _ListName;
             if (quickPollListName.EndsWith("/scope=site"))
             {
@@ -181,7 +183,7 @@ namespace ValsaTo
             }
 
             String rootUrl = ConfigurationSettings.AppSettings["AEQP_RootURL"];
-            SPSite mySite = null;
+            mySite = null;
             if (!String.IsNullOrEmpty(rootUrl))
             {
                 if (trace)
@@ -206,7 +208,7 @@ namespace ValsaTo
                 dmp = dmp + "<li>EventTar=" + eventTarget;
                 if (!String.IsNullOrEmpty(HttpContext.Current.Request["__EVENTARGUMENT"]))
                 {
-                    if (eventTarget == "__AEResetLog")
+                    if (eventTarget == "__AEResetLog" && resetLog)
                     {
                         String eventArgument = HttpContext.Current.Request["__EVENTARGUMENT"];
                         dmp = dmp + "<li>EventArg=" + eventArgument;
@@ -237,6 +239,16 @@ namespace ValsaTo
                     }//idTest
                 }//arg
             }//postback           
+        }
+
+        override protected void OnUnload(EventArgs e)
+        {
+            //the context's site and its root web belong to SharePoint; what OnPreRender opened is released here
+            if (myWeb != null && (checkRootSite || mySite != SPContext.Current.Site))
+                myWeb.Dispose();
+            if (mySite != null && mySite != SPContext.Current.Site)
+                mySite.Dispose();
+            base.OnUnload(e);
         }
 
         protected override void RenderContents(HtmlTextWriter writer)
@@ -419,7 +431,7 @@ namespace ValsaTo
                                                                             "<tr bgcolor=#c7c7c7 height=5><td></td></tr>" +
                                                                             "<tr><td style='padding:2px'>";
                                                                         if (_ShowTitle)
-                                                                            lit += "<b>" + item.Title + "</b><br/>";
+                                                                            lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b><br/>";
 
                                                                     DateTime ynDate;
                                                                     if (hasStartDate && item["StartDate"] != null)
@@ -431,14 +443,14 @@ namespace ValsaTo
                                                                     {
                                                                         if (!String.IsNullOrEmpty(_PollQuestionStyle))
                                                                             lit += "<span style='" + _PollQuestionStyle + "'>";
-                                                                        lit += ynQuestion;
+                                                                        lit += HttpUtility.HtmlEncode(ynQuestion);
                                                                         if (!String.IsNullOrEmpty(_PollQuestionStyle))
                                                                             lit += "</span>";
                                                                         lit += "<br><span style='color:green'>" + ynDate.ToShortDateString() + "</span>";
                                                                     }
                                                                     else
                                                                     {
-                                                                        lit += "<b>" + item.Title + "</b>";
+                                                                        lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b>";
                                                                         lit += "&nbsp;|&nbsp;(" + item.ID + ")";
                                                                         lit += "&nbsp;|&nbsp;<span style='color:green'>Created: " + ynDate.ToShortDateString() + "</span>";
                                                                         if (ynExpires != DateTime.MinValue)
@@ -471,10 +483,13 @@ namespace ValsaTo
                                                                             if (!String.IsNullOrEmpty(ynAnswersExtra))
                                                                                 line = line + "¬" + textExtra[i];
                                                                             if (trace)
-                                                                                dmp += "<hr>" + line;
+                                                                                dmp += "<hr>" + HttpUtility.HtmlEncode(line);
                                                                             arr.Add(line);
                                                                         }
                                                                     }
+
+                                                                    //keep the answers that are in arr, so that text[i] and arr[i] line up
+                                                                    text = Array.FindAll(text, t => t != string.Empty);
 
                                                                     //sort the array
                                                                     if (_sortOrder > 0)
@@ -524,7 +539,7 @@ namespace ValsaTo
                                                                                     if (val > maxVal)
                                                                                         maxVal = val;
                                                                                     chd = chd + val;
-                                                                                    var pct = (float)(val * 100.0f / votes);
+                                                                                    var pct = (float)(votes > 0 ? val * 100.0f / votes : 0);
                                                                                     if (trace)
                                                                                         dmp +="<br>Percent=" + pct;
                                                                                     if (_PieChartLabels.Contains("%"))
@@ -603,11 +618,11 @@ namespace ValsaTo
                                                                                     //parse and remove leading zeroes
                                                                                     int pos = rawLine.IndexOf(":");
                                                                                     int val = int.Parse(rawLine.Substring(0, pos));
-                                                                                    int pct = val * 100 / votes;
-                                                                                    string pctString = string.Format("{0:f" + _Precision + "}", (val * 100.0f / votes));
+                                                                                    int pct = votes > 0 ? val * 100 / votes : 0;
+                                                                                    string pctString = string.Format("{0:f" + _Precision + "}", (votes > 0 ? val * 100.0f / votes : 0));
                                                                                     //if mote precise, strip trailing 0
                                                                                     if ((_Precision > 0) && pctString.EndsWith("0"))
-                                                                                        pctString = pctString.Substring(0, pctString.Length - 2);
+                                                                                        pctString = pctString.TrimEnd('0').TrimEnd('.', ',');
                                                                                     string txt = rawLine.Substring(pos + 1).TrimEnd(Environment.NewLine.ToCharArray());
 
                                                                                     string altText = "";
@@ -617,6 +632,8 @@ namespace ValsaTo
                                                                                         altText = txt.Substring(p2 + 1);
                                                                                         txt = txt.Substring(0, p2);
                                                                                     }
+                                                                                    txt = HttpUtility.HtmlEncode(txt);
+                                                                                    altText = HttpUtility.HtmlEncode(altText);
 
                                                                                     string style = _PollAnswersStyle;
                                                                                     if (txt.ToLower().Contains(".gif") || txt.ToLower().Contains(".jpg") || txt.ToLower().Contains(".png"))

@@ -43,7 +43,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPSite
+    public class SPSite : IDisposable
     {
         private string _Path;
         private XmlDocument _Content = new XmlDocument();
@@ -103,9 +103,16 @@ namespace Microsoft.SharePoint
         {
             _Content.Save(ContentFile);
         }
+
+        // releases the loaded content; the site can't be used after it
+        public void Dispose()
+        {
+            _Content = null;
+            _Element = null;
+        }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         private SPSite _Site;
         private XmlElement _Element;
@@ -144,6 +151,11 @@ namespace Microsoft.SharePoint
                 list.Delete(method.SelectSingleNode("SetVar[@Name='ID']").InnerText);
             }
             _Site.Save();
+        }
+
+        public void Dispose()
+        {
+            _Element = null;
         }
     }
 

@@ -30,12 +30,22 @@ namespace ValsaTo.Tests
             Assert.Contains("Pizza<br/><img src='/_layouts/15/images/AESurveyWebpart/Bar7.jpg' style='width:67px' height='5'", html);
             Assert.Contains("<img src='/_layouts/15/images/AESurveyWebpart/Bar0.gif' style='width:67px' height='5'", html);
             Assert.Contains(">50%</td><td class=AEQPresult VALIGN=bottom WIDTH=8% ALIGN=RIGHT style='color:#00B000;'>(5)</td>", html);
+
+            EditContent("Question=\"Where shall we eat?\" Answers=\"Pizza;Sushi;Salad\" Response=\"5;3;2\"", "Question=\"Where &lt;i&gt;shall&lt;/i&gt; we eat?\" Answers=\"Pizza;;Sushi &amp; &lt;b&gt;Rolls&lt;/b&gt;;Salad\" Response=\"5;0;3;2\"");
+            EditContent("Response=\"1;6;3\"", "Response=\"0;0;0\"");
+            html = _Site.Get("");
+
+            Assert.Contains("Where &lt;i&gt;shall&lt;/i&gt; we eat?<br>", html);
+            Assert.Contains(">Sushi &amp; &lt;b&gt;Rolls&lt;/b&gt;<br/><img src='/_layouts/15/images/AESurveyWebpart/Bar7.jpg' style='width:40px'", html);
+            Assert.Contains(">August<br/><img src='/_layouts/15/images/AESurveyWebpart/Bar7.jpg' style='width:0px'", html);
+            Assert.Contains(">0%</td>", html);
+            Assert.DoesNotContain("List Error", html);
         }
 
         [Fact]
         public void BarChartSettingsAndOptions()
         {
-            _Site.Page("settings.aspx", "PollWidth=\"300\" PollQuestionStyle=\"color:red\" PollAnswersStyle=\"font-size:9pt\" SuppressNbrVotes=\"true\" Options=\"barwidth=50|barheight=8|showtitle=1|css=.AEQPbar{color:blue}\"");
+            _Site.Page("settings.aspx", "PollWidth=\"300\" PollQuestionStyle=\"color:red\" PollAnswersStyle=\"font-size:9pt\" SuppressNbrVotes=\"true\" Options=\"precision=2|barwidth=50|barheight=8|showtitle=1|css=.AEQPbar{color:blue}\"");
             string html = _Site.Get("settings.aspx");
 
             Assert.Contains("<style>.AEQPbar{color:blue}</style>", html);
@@ -133,6 +143,7 @@ namespace ValsaTo.Tests
             Dictionary<string, string> form = new Dictionary<string, string>();
             form["__EVENTTARGET"] = "__AEResetLog";
             form["__EVENTARGUMENT"] = "1";
+            Assert.Contains("Total Votes: 10", _Site.Post("", form));
             html = _Site.Post("log.aspx", form);
 
             Assert.Contains("Logs=0", html);
