@@ -355,392 +355,368 @@ namespace ValsaTo
             int spVersion = SPFarm.Local.BuildVersion.Major;
             if (trace)
                 dmp += "<li>SP Version=" + spVersion;
+
+            try
             {
+                SPList qp = myWeb.Lists[quickPollListName];
+
+                //order the polls by the ID (by default items come back ordered by id with the last first).
+                SPQuery query = new SPQuery();
+                query.Query = "<OrderBy><FieldRef Name='ID' Ascending='FALSE'></FieldRef></OrderBy>";
+                int nbrPolls = 0;
+
+                bool hasStartDate = qp.Fields.ContainsField("StartDate");
+
+                var cultureCode = SPContext.Current.Web.Locale.ToString();
+                if (trace)
+                    dmp = dmp + "<li>Locale=" + cultureCode;
+
+                SPListItemCollection items = qp.GetItems(query);
+                foreach (SPListItem item in items)
                 {
+                    string ynResponse = "";
+                    DateTime ynExpires = DateTime.MinValue;
+
+                    if (qp.Fields.ContainsField("Expires") && item["Expires"] != null)
+                        ynExpires = (DateTime)Convert.ChangeType(item["Expires"], typeof(DateTime));
+                    if (qp.Fields.ContainsField("Response") && item["Response"] != null)
+                        ynResponse = item["Response"].ToString();
+
+                    //decode poll, if not zero
+                    var isMatch = (item.ID == _Poll);
+                    if (trace)
+                        dmp +="<li>Poll ID=" + item.ID + "|" + isMatch;
+                    if ((_Poll <= 0) || isMatch)
                     {
+                        if (ynExpires < DateTime.Now || _IncludeActivePolls)
                         {
+                            //MAIN LOOP
+                            if (!String.IsNullOrEmpty(ynResponse))
                             {
+                                string ynQuestion = "";
+                                if (qp.Fields.ContainsField("Question") && item["Question"] != null)
+                                    ynQuestion = item["Question"].ToString();
+
+                                // Grab the value of the Question column for the user's language
+                                if (qp.Fields.ContainsField("Question_" + cultureCode) && (item["Question_" + cultureCode] != null))
+                                   ynQuestion = item["Question_" + cultureCode].ToString();
+
+                                string ynAnswers = "";
+                                if (qp.Fields.ContainsField("Answers") && item["Answers"] != null)
+                                    ynAnswers = item["Answers"].ToString();
+
+                                // Grab the value of the Answers column for the user's language
+                                if (qp.Fields.ContainsField("Answers_" + cultureCode) && (item["Answers_" + cultureCode] != null))
+                                   ynAnswers = item["Answers_" + cultureCode].ToString();
+
+
+                                string ynAnswersExtra = "";
+                                if (qp.Fields.ContainsField("AnswersExtra") && item["AnswersExtra"] != null)
+                                    ynAnswersExtra = item["AnswersExtra"].ToString();
+
+                                //assemble animated div
+                                if (nbrPolls > 0)
+                                    lit += "<br /><br />";
+                                lit += "<table width=100% cellpadding=0 cellspacing=0 bgcolor=#efefef>" +
+                                    "<tr bgcolor=#c7c7c7 height=5><td></td></tr>" +
+                                    "<tr><td style='padding:2px'>";
+                                if (_ShowTitle)
+                                    lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b><br/>";
+
+                                DateTime ynDate;
+                                if (hasStartDate && item["StartDate"] != null)
+                                    ynDate = DateTime.Parse(item["StartDate"].ToString());
+                                else
+                                    ynDate = DateTime.Parse(item["Created"].ToString());
+
+                                if (!resetLog)
                                 {
+                                    if (!String.IsNullOrEmpty(_PollQuestionStyle))
+                                        lit += "<span style='" + _PollQuestionStyle + "'>";
+                                    lit += HttpUtility.HtmlEncode(ynQuestion);
+                                    if (!String.IsNullOrEmpty(_PollQuestionStyle))
+                                        lit += "</span>";
+                                    lit += "<br><span style='color:green'>" + ynDate.ToShortDateString() + "</span>";
+                                }
+                                else
+                                {
+                                    lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b>";
+                                    lit += "&nbsp;|&nbsp;(" + item.ID + ")";
+                                    lit += "&nbsp;|&nbsp;<span style='color:green'>Created: " + ynDate.ToShortDateString() + "</span>";
+                                    if (ynExpires != DateTime.MinValue)
+                                        lit += "&nbsp;|&nbsp;<span style='color:red'>Expired: " + ynExpires.ToShortDateString() + "</span>";
+                                }
+
+                                char[] text_and_n = new char[2];
+                                text_and_n[0] = ';';
+                                text_and_n[1] = '\n';
+                                char[] separator = text_and_n;
+
+                                string[] text = ynAnswers.Split(separator);
+                                string[] textExtra = ynAnswersExtra.Split(separator);
+                                char[] text_semi = new char[1];
+                                text_semi[0] = ';';
+                                string[] answers = ynResponse.Split(text_semi);
+                                int votes = 0;
+                                ArrayList arr = new ArrayList();
+
+                                //build the array
+                                for (int i = 0; i <= text.Length - 1; i++)
+                                {
+                                    if (text[i] != string.Empty)
                                     {
-                                        {
-                                            {
-                                                {
-                                                    
-                                                try
-                                                {
-                                                    SPList qp = myWeb.Lists[quickPollListName];
-
-                                                    //order the polls by the ID (by default items come back ordered by id with the last first).
-                                                    SPQuery query = new SPQuery();
-                                                    query.Query = "<OrderBy><FieldRef Name='ID' Ascending='FALSE'></FieldRef></OrderBy>";
-                                                    int nbrPolls = 0;
-
-                                                    bool hasStartDate = qp.Fields.ContainsField("StartDate");
-
-                                                    var cultureCode = SPContext.Current.Web.Locale.ToString();
-                                                    if (trace)
-                                                        dmp = dmp + "<li>Locale=" + cultureCode;
-
-                                                    SPListItemCollection items = qp.GetItems(query);
-                                                    foreach (SPListItem item in items)
-                                                    {
-                                                        string ynResponse = "";
-                                                        DateTime ynExpires = DateTime.MinValue;
-
-                                                        if (qp.Fields.ContainsField("Expires") && item["Expires"] != null)
-                                                            ynExpires = (DateTime)Convert.ChangeType(item["Expires"], typeof(DateTime));
-                                                        if (qp.Fields.ContainsField("Response") && item["Response"] != null)
-                                                            ynResponse = item["Response"].ToString();
-
-                                                        //decode poll, if not zero
-                                                        var isMatch = (item.ID == _Poll);
-                                                        if (trace)
-                                                            dmp +="<li>Poll ID=" + item.ID + "|" + isMatch;
-                                                        if ((_Poll <= 0) || isMatch)
-                                                        {
-                                                            if (ynExpires < DateTime.Now || _IncludeActivePolls)
-                                                            {
-                                                                //MAIN LOOP
-                                                                if (!String.IsNullOrEmpty(ynResponse))
-                                                                {
-                                                                    string ynQuestion = "";
-                                                                    if (qp.Fields.ContainsField("Question") && item["Question"] != null)
-                                                                        ynQuestion = item["Question"].ToString();
-
-                                                                    // Grab the value of the Question column for the user's language
-                                                                    if (qp.Fields.ContainsField("Question_" + cultureCode) && (item["Question_" + cultureCode] != null))
-                                                                       ynQuestion = item["Question_" + cultureCode].ToString();
-
-                                                                    string ynAnswers = "";
-                                                                    if (qp.Fields.ContainsField("Answers") && item["Answers"] != null)
-                                                                        ynAnswers = item["Answers"].ToString();
-
-                                                                    // Grab the value of the Answers column for the user's language
-                                                                    if (qp.Fields.ContainsField("Answers_" + cultureCode) && (item["Answers_" + cultureCode] != null))
-                                                                       ynAnswers = item["Answers_" + cultureCode].ToString();
-
-
-                                                                    string ynAnswersExtra = "";
-                                                                    if (qp.Fields.ContainsField("AnswersExtra") && item["AnswersExtra"] != null)
-                                                                        ynAnswersExtra = item["AnswersExtra"].ToString();
-
-                                                                    //assemble animated div
-                                                                    if (nbrPolls > 0)
-                                                                        lit += "<br /><br />";
-                                                                        lit += "<table width=100% cellpadding=0 cellspacing=0 bgcolor=#efefef>" +
-                                                                            "<tr bgcolor=#c7c7c7 height=5><td></td></tr>" +
-                                                                            "<tr><td style='padding:2px'>";
-                                                                        if (_ShowTitle)
-                                                                            lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b><br/>";
-
-                                                                    DateTime ynDate;
-                                                                    if (hasStartDate && item["StartDate"] != null)
-                                                                        ynDate = DateTime.Parse(item["StartDate"].ToString());
-                                                                    else
-                                                                        ynDate = DateTime.Parse(item["Created"].ToString());
-
-                                                                    if (!resetLog)
-                                                                    {
-                                                                        if (!String.IsNullOrEmpty(_PollQuestionStyle))
-                                                                            lit += "<span style='" + _PollQuestionStyle + "'>";
-                                                                        lit += HttpUtility.HtmlEncode(ynQuestion);
-                                                                        if (!String.IsNullOrEmpty(_PollQuestionStyle))
-                                                                            lit += "</span>";
-                                                                        lit += "<br><span style='color:green'>" + ynDate.ToShortDateString() + "</span>";
-                                                                    }
-                                                                    else
-                                                                    {
-                                                                        lit += "<b>" + HttpUtility.HtmlEncode(item.Title) + "</b>";
-                                                                        lit += "&nbsp;|&nbsp;(" + item.ID + ")";
-                                                                        lit += "&nbsp;|&nbsp;<span style='color:green'>Created: " + ynDate.ToShortDateString() + "</span>";
-                                                                        if (ynExpires != DateTime.MinValue)
-                                                                            lit += "&nbsp;|&nbsp;<span style='color:red'>Expired: " + ynExpires.ToShortDateString() + "</span>";
-                                                                    }
-
-                                                                    char[] text_and_n = new char[2];
-                                                                    text_and_n[0] = ';';
-                                                                    text_and_n[1] = '\n';
-                                                                    char[] separator = text_and_n;
-
-                                                                    string[] text = ynAnswers.Split(separator);
-                                                                    string[] textExtra = ynAnswersExtra.Split(separator);
-                                                                    char[] text_semi = new char[1];
-                                                                    text_semi[0] = ';';
-                                                                    string[] answers = ynResponse.Split(text_semi);
-                                                                    int votes = 0;
-                                                                    ArrayList arr = new ArrayList();
-
-                                                                    //build the array
-                                                                    for (int i = 0; i <= text.Length - 1; i++)
-                                                                    {
-                                                                        if (text[i] != string.Empty)
-                                                                        {
-                                                                            string line = "0";
-                                                                            if (i < answers.Length)
-                                                                                line = answers[i];
-                                                                            line = string.Format("{0:00000}", int.Parse(line));
-                                                                            line = line + ":" + text[i];
-                                                                            if (!String.IsNullOrEmpty(ynAnswersExtra))
-                                                                                line = line + "¬" + textExtra[i];
-                                                                            if (trace)
-                                                                                dmp += "<hr>" + HttpUtility.HtmlEncode(line);
-                                                                            arr.Add(line);
-                                                                        }
-                                                                    }
-
-                                                                    //keep the answers that are in arr, so that text[i] and arr[i] line up
-                                                                    text = Array.FindAll(text, t => t != string.Empty);
-
-                                                                    //sort the array
-                                                                    if (_sortOrder > 0)
-                                                                        arr.Sort();
-                                                                    if (_sortOrder == 2)
-                                                                        arr.Reverse();
-
-                                                                    //sum results
-                                                                    if (trace)
-                                                                        dmp += "<li>Sum results";
-                                                                    for (int i = 0; i <= text.Length - 1; i++)
-                                                                    {
-                                                                        if (text[i] != string.Empty)
-                                                                        {
-                                                                            string rawLine = arr[i].ToString();
-                                                                            int pos = rawLine.IndexOf(":");
-                                                                            int votesforgroup = int.Parse(rawLine.Substring(0, pos));
-                                                                            votes += votesforgroup;
-                                                                        }
-                                                                    }
-
-                                                                    if (!_SuppressNbrVotes)
-                                                                        lit = lit + "<br><span class=AEQPtotal>" + TotalVotes + ": " + votes + "</span>";
-                                                                    lit += "</td></tr></table>"; // animated div done
-
-                                                                    if (!resetLog)
-                                                                    {
-                                                                        if (_PieChart)
-                                                                        {
-                                                                            //build the chart
-                                                                            string chd = "?chs=" + _PollWidth + "x" + (answers.Length * 18 + _PollWidth / 2) + "&cht=p&chts=000000,12&chd=t:";
-                                                                            string labels = "";
-
-                                                                            var maxVal = 0;
-                                                                            for (int i = 0; i <= text.Length - 1; i++)
-                                                                            {
-                                                                                if (text[i] != string.Empty)
-                                                                                {
-                                                                                    if (i > 0)
-                                                                                    {
-                                                                                        chd = chd + ",";
-                                                                                        labels = labels + "|";
-                                                                                    }
-                                                                                    string rawLine = arr[i].ToString();
-                                                                                    int pos = rawLine.IndexOf(":");
-                                                                                    int val = int.Parse(rawLine.Substring(0, pos));
-                                                                                    if (val > maxVal)
-                                                                                        maxVal = val;
-                                                                                    chd = chd + val;
-                                                                                    var pct = (float)(votes > 0 ? val * 100.0f / votes : 0);
-                                                                                    if (trace)
-                                                                                        dmp +="<br>Percent=" + pct;
-                                                                                    if (_PieChartLabels.Contains("%"))
-                                                                                        labels = labels + (int)Math.Round(pct, 0) + "%";
-                                                                                    if (_PieChartLabels == "%v")
-                                                                                        labels = labels + " (" + val + ")";
-                                                                                    else if (_PieChartLabels.Contains("v"))
-                                                                                        labels = labels + val;
-                                                                                }
-                                                                            }
-
-                                                                            chd = chd + "&chl=" + labels + "&chds=0," + (maxVal) + "&chco=" + _PieChartColors;
-
-                                                                            if (!String.IsNullOrEmpty(_PieChartBackground))
-                                                                                chd += "&chf=bg,s," + _PieChartBackground;
-
-                                                                            chd = chd + "&chdlp=bv&chdl=";
-
-                                                                            for (int i = 0; i <= text.Length - 1; i++)
-                                                                            {
-                                                                                if (text[i] != string.Empty)
-                                                                                {
-                                                                                    if (i > 0)
-                                                                                        chd = chd + "|";
-                                                                                    string rawLine = arr[i].ToString();
-                                                                                    int pos = rawLine.IndexOf(":");
-                                                                                    int val = int.Parse(rawLine.Substring(0, pos));
-                                                                                    string txt = rawLine.Substring(pos + 1).TrimEnd(Environment.NewLine.ToCharArray());
-                                                                                    if (txt.ToLower().EndsWith(".gif") || txt.ToLower().EndsWith(".jpg") || txt.ToLower().EndsWith(".png"))
-                                                                                        //handle corrupt entries by ignoring the text part
-                                                                                        if (txt.Contains("|"))
-                                                                                        {
-                                                                                            var p = txt.IndexOf("|");
-                                                                                            txt = txt.Substring(0, p);
-                                                                                        }
-                                                                                    txt = txt.Replace("'", "%27"); //escape from IE8
-                                                                                    txt = txt.Replace("&", "%26"); //remove interaction with other QS parameters
-                                                                                    chd = chd + txt;
-                                                                                    chd = chd + " (" + val + ")";
-                                                                                }
-                                                                            }
-
-                                                                            string v = ConfigurationSettings.AppSettings["AEQP_Piechart"];
-                                                                            lit += "<img src='" + http + "://chart.googleapis.com/chart" + chd + v + "' alt='Poll result chart' /><br/>";
-                                                                        }
-                                                                        else
-                                                                        {
-                                                                            string bar = ConfigurationSettings.AppSettings["AEQP_ResultBar"];
-                                                                            if (String.IsNullOrEmpty(bar))
-                                                                            {
-                                                                                if (spVersion >= 15)
-                                                                                    bar = "/_layouts/15/images/AESurveyWebpart/Bar7.jpg";
-                                                                                else
-                                                                                    bar = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "ValsaTo.Bar7.jpg");
-                                                                            }
-
-                                                                            string barpad = ConfigurationSettings.AppSettings["AEQP_ResultBarPad"];
-                                                                            if (String.IsNullOrEmpty(barpad))
-                                                                            {
-                                                                                if (spVersion >= 15)
-                                                                                    barpad = "/_layouts/15/images/AESurveyWebpart/Bar0.gif";
-                                                                                else
-                                                                                    barpad = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "ValsaTo.Bar0.gif");
-                                                                            }
-
-                                                                            //div for table (could let people define width on the web part
-                                                                            lit += "<div class=AEQPdiv style='width:" + _PollWidth + "px'>";
-
-                                                                            lit += "<table class=AEQPtable border=0 CELLPADDING=1 CELLSPACING=0>";
-
-                                                                            for (int i = 0; i <= text.Length - 1; i++)
-                                                                            {
-                                                                                if (text[i] != string.Empty)
-                                                                                {
-                                                                                    string rawLine = arr[i].ToString();
-                                                                                    //parse and remove leading zeroes
-                                                                                    int pos = rawLine.IndexOf(":");
-                                                                                    int val = int.Parse(rawLine.Substring(0, pos));
-                                                                                    int pct = votes > 0 ? val * 100 / votes : 0;
-                                                                                    string pctString = string.Format("{0:f" + _Precision + "}", (votes > 0 ? val * 100.0f / votes : 0));
-                                                                                    //if mote precise, strip trailing 0
-                                                                                    if ((_Precision > 0) && pctString.EndsWith("0"))
-                                                                                        pctString = pctString.TrimEnd('0').TrimEnd('.', ',');
-                                                                                    string txt = rawLine.Substring(pos + 1).TrimEnd(Environment.NewLine.ToCharArray());
-
-                                                                                    string altText = "";
-                                                                                    if (txt.Contains("¬"))
-                                                                                    {
-                                                                                        int p2 = txt.IndexOf("¬");
-                                                                                        altText = txt.Substring(p2 + 1);
-                                                                                        txt = txt.Substring(0, p2);
-                                                                                    }
-                                                                                    txt = HttpUtility.HtmlEncode(txt);
-                                                                                    altText = HttpUtility.HtmlEncode(altText);
-
-                                                                                    string style = _PollAnswersStyle;
-                                                                                    if (txt.ToLower().Contains(".gif") || txt.ToLower().Contains(".jpg") || txt.ToLower().Contains(".png"))
-                                                                                    {
-                                                                                        string txtLine2 = "";
-                                                                                        if (txt.Contains("|"))
-                                                                                        {
-                                                                                            int p2 = txt.IndexOf("|");
-                                                                                            txtLine2 = "<br/>" + txt.Substring(0, p2);
-                                                                                            txt = txt.Substring(p2 + 1);
-                                                                                            //I am not sure whether this is still necessary - it was a bug workaround once
-                                                                                            p2 = txt.IndexOf("~");
-                                                                                            if (p2 > 0)
-                                                                                                txt = txt.Substring(0, p2);
-                                                                                        }
-                                                                                        style = "max-width:" + googleChartImageWidth + "px;" + style;
-                                                                                        txt = "<img style='" + style + "' src='" + txt + "' />";
-                                                                                        if (!String.IsNullOrEmpty(txtLine2))
-                                                                                            txt += "<span style='" + style + "'>" + txtLine2 + "</span>";
-                                                                                        style = "";
-                                                                                    }
-
-                                                                                    lit += "<tr><td class=AEQPbar width=83% VALIGN=middle style='padding-top:5px;" + style + "'>" + txt + altText + "<br/>";
-                                                                                    
-                                                                                    int bw = 67;
-                                                                                    if (_SuppressVotePercent)
-                                                                                        bw = 94;
-                                                                                    if (_BarWidth > 0)
-                                                                                        bw = _BarWidth;
-
-                                                                                    if (!String.IsNullOrEmpty(_ResultBarBackground))
-                                                                                    {
-                                                                                        lit += "<table cellpadding=0><tr>";
-                                                                                        lit += "<td style='background-color:" + _ResultBarBackground + ";width:" + pct * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "'></td>";
-                                                                                        lit += "<td style='background-color:" + _ResultBarBackgroundPad + ";width:" + (100 - pct) * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "'></td>";
-                                                                                        lit += "</tr></table></td>";
-                                                                                    }
-                                                                                    else
-                                                                                    {
-                                                                                        lit += "<img src='" + bar + "' style='width:" + pct * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "' border='0' vspace=1>";
-                                                                                        lit += "<img src='" + barpad + "' style='width:" + (100 - pct) * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "' border='0' vspace=1></td>";
-                                                                                    }
-                                                                                    if (!_SuppressVotePercent)
-                                                                                    {
-                                                                                        lit = lit + "<td class=AEQPresult VALIGN=bottom WIDTH=9% ALIGN=RIGHT style='color:#008000;" + _PollAnswersStyle + "'>" + pctString + "%</td>";
-                                                                                        lit = lit + "<td class=AEQPresult VALIGN=bottom WIDTH=8% ALIGN=RIGHT style='color:#00B000;" + _PollAnswersStyle + "'>(" + val + ")</td>";
-                                                                                    }
-                                                                                    lit += "</tr>"; 
-                                                                                }
-                                                                            }
-                                                                            lit += "</table></div>";
-                                                                        }
-                                                                    }
-
-                                                                    if (!_SuppressNbrVotes)
-                                                                        lit = lit + "<br><span class=AEQPtotal>" + TotalVotes + ": " + votes + "</span>";
-
-                                                                    if (resetLog)
-                                                                    {
-                                                                        SPQuery q = new SPQuery();
-                                                                        q.Query = "<Where><Eq><FieldRef Name='PollID' /><Value Type='Number'>" + item.ID + "</Value></Eq></Where>";
-                                                                        SPListItemCollection origItems1 = logList.GetItems(q);
-                                                                        int nbrItems = origItems1.Count;
-                                                                        lit += "&nbsp;|&nbsp;Logs=" + nbrItems;
-                                                                        {
-                                                                            if (nbrItems > 0)
-                                                                                lit = lit + "&nbsp;..<a ONCLICK=\"javascript:__doPostBack('__AEResetLog', '" + item.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" href='#'><b>Reset Log</b></a>";
-                                                                        }
-
-                                                                    
-                                                                    }
-
-                                                                    nbrPolls = nbrPolls + 1;
-                                                                }//result ID and response check
-                                                            }// if date check
-
-                                                            //exit if poll found
-                                                            if ((nbrPolls >= _NbrOfPastPolls) || isMatch)
-                                                                break;
-                                                        }// if poll ID check
-                                                    }//foreach item
-
-                                                    if (resetLog)
-                                                        lit += "<p style='margin-top:10px;border-top:1px solid #999999'>QuickPollsLog Items: " + logList.ItemCount + "</p>";
-                                                }
-                                                catch (Exception e)
-                                                {
-                                                    lit = lit + "<b>QuickPolls</b> List Error:" + e.Message;
-                                                    if (trace)
-                                                        dmp +="<li>" + e.StackTrace;
-                                                }
-
-                                                if (!String.IsNullOrEmpty(_CSSfile))
-                                                    writer.Write("<style>"+_CSSfile+"</style>");
-                                                writer.Write(lit);
-                                                if (trace)
-                                                    writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em'>" + dmp + "</ul>");
-                                                }
-                                            }
-                                        }
+                                        string line = "0";
+                                        if (i < answers.Length)
+                                            line = answers[i];
+                                        line = string.Format("{0:00000}", int.Parse(line));
+                                        line = line + ":" + text[i];
+                                        if (!String.IsNullOrEmpty(ynAnswersExtra))
+                                            line = line + "¬" + textExtra[i];
+                                        if (trace)
+                                            dmp += "<hr>" + HttpUtility.HtmlEncode(line);
+                                        arr.Add(line);
                                     }
                                 }
-                            }
-                        }
-                    }
-                }
+
+                                //keep the answers that are in arr, so that text[i] and arr[i] line up
+                                text = Array.FindAll(text, t => t != string.Empty);
+
+                                //sort the array
+                                if (_sortOrder > 0)
+                                    arr.Sort();
+                                if (_sortOrder == 2)
+                                    arr.Reverse();
+
+                                //sum results
+                                if (trace)
+                                    dmp += "<li>Sum results";
+                                for (int i = 0; i <= text.Length - 1; i++)
+                                {
+                                    if (text[i] != string.Empty)
+                                    {
+                                        string rawLine = arr[i].ToString();
+                                        int pos = rawLine.IndexOf(":");
+                                        int votesforgroup = int.Parse(rawLine.Substring(0, pos));
+                                        votes += votesforgroup;
+                                    }
+                                }
+
+                                if (!_SuppressNbrVotes)
+                                    lit = lit + "<br><span class=AEQPtotal>" + TotalVotes + ": " + votes + "</span>";
+                                lit += "</td></tr></table>"; // animated div done
+
+                                if (!resetLog)
+                                {
+                                    if (_PieChart)
+                                    {
+                                        //build the chart
+                                        string chd = "?chs=" + _PollWidth + "x" + (answers.Length * 18 + _PollWidth / 2) + "&cht=p&chts=000000,12&chd=t:";
+                                        string labels = "";
+
+                                        var maxVal = 0;
+                                        for (int i = 0; i <= text.Length - 1; i++)
+                                        {
+                                            if (text[i] != string.Empty)
+                                            {
+                                                if (i > 0)
+                                                {
+                                                    chd = chd + ",";
+                                                    labels = labels + "|";
+                                                }
+                                                string rawLine = arr[i].ToString();
+                                                int pos = rawLine.IndexOf(":");
+                                                int val = int.Parse(rawLine.Substring(0, pos));
+                                                if (val > maxVal)
+                                                    maxVal = val;
+                                                chd = chd + val;
+                                                var pct = (float)(votes > 0 ? val * 100.0f / votes : 0);
+                                                if (trace)
+                                                    dmp +="<br>Percent=" + pct;
+                                                if (_PieChartLabels.Contains("%"))
+                                                    labels = labels + (int)Math.Round(pct, 0) + "%";
+                                                if (_PieChartLabels == "%v")
+                                                    labels = labels + " (" + val + ")";
+                                                else if (_PieChartLabels.Contains("v"))
+                                                    labels = labels + val;
+                                            }
+                                        }
+
+                                        chd = chd + "&chl=" + labels + "&chds=0," + (maxVal) + "&chco=" + _PieChartColors;
+
+                                        if (!String.IsNullOrEmpty(_PieChartBackground))
+                                            chd += "&chf=bg,s," + _PieChartBackground;
+
+                                        chd = chd + "&chdlp=bv&chdl=";
+
+                                        for (int i = 0; i <= text.Length - 1; i++)
+                                        {
+                                            if (text[i] != string.Empty)
+                                            {
+                                                if (i > 0)
+                                                    chd = chd + "|";
+                                                string rawLine = arr[i].ToString();
+                                                int pos = rawLine.IndexOf(":");
+                                                int val = int.Parse(rawLine.Substring(0, pos));
+                                                string txt = rawLine.Substring(pos + 1).TrimEnd(Environment.NewLine.ToCharArray());
+                                                if (txt.ToLower().EndsWith(".gif") || txt.ToLower().EndsWith(".jpg") || txt.ToLower().EndsWith(".png"))
+                                                    //handle corrupt entries by ignoring the text part
+                                                    if (txt.Contains("|"))
+                                                    {
+                                                        var p = txt.IndexOf("|");
+                                                        txt = txt.Substring(0, p);
+                                                    }
+                                                txt = txt.Replace("'", "%27"); //escape from IE8
+                                                txt = txt.Replace("&", "%26"); //remove interaction with other QS parameters
+                                                chd = chd + txt;
+                                                chd = chd + " (" + val + ")";
+                                            }
+                                        }
+
+                                        string v = ConfigurationSettings.AppSettings["AEQP_Piechart"];
+                                        lit += "<img src='" + http + "://chart.googleapis.com/chart" + chd + v + "' alt='Poll result chart' /><br/>";
+                                    }
+                                    else
+                                    {
+                                        string bar = ConfigurationSettings.AppSettings["AEQP_ResultBar"];
+                                        if (String.IsNullOrEmpty(bar))
+                                        {
+                                            if (spVersion >= 15)
+                                                bar = "/_layouts/15/images/AESurveyWebpart/Bar7.jpg";
+                                            else
+                                                bar = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "ValsaTo.Bar7.jpg");
+                                        }
+
+                                        string barpad = ConfigurationSettings.AppSettings["AEQP_ResultBarPad"];
+                                        if (String.IsNullOrEmpty(barpad))
+                                        {
+                                            if (spVersion >= 15)
+                                                barpad = "/_layouts/15/images/AESurveyWebpart/Bar0.gif";
+                                            else
+                                                barpad = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "ValsaTo.Bar0.gif");
+                                        }
+
+                                        //div for table (could let people define width on the web part
+                                        lit += "<div class=AEQPdiv style='width:" + _PollWidth + "px'>";
+
+                                        lit += "<table class=AEQPtable border=0 CELLPADDING=1 CELLSPACING=0>";
+
+                                        for (int i = 0; i <= text.Length - 1; i++)
+                                        {
+                                            if (text[i] != string.Empty)
+                                            {
+                                                string rawLine = arr[i].ToString();
+                                                //parse and remove leading zeroes
+                                                int pos = rawLine.IndexOf(":");
+                                                int val = int.Parse(rawLine.Substring(0, pos));
+                                                int pct = votes > 0 ? val * 100 / votes : 0;
+                                                string pctString = string.Format("{0:f" + _Precision + "}", (votes > 0 ? val * 100.0f / votes : 0));
+                                                //if mote precise, strip trailing 0
+                                                if ((_Precision > 0) && pctString.EndsWith("0"))
+                                                    pctString = pctString.TrimEnd('0').TrimEnd('.', ',');
+                                                string txt = rawLine.Substring(pos + 1).TrimEnd(Environment.NewLine.ToCharArray());
+
+                                                string altText = "";
+                                                if (txt.Contains("¬"))
+                                                {
+                                                    int p2 = txt.IndexOf("¬");
+                                                    altText = txt.Substring(p2 + 1);
+                                                    txt = txt.Substring(0, p2);
+                                                }
+                                                txt = HttpUtility.HtmlEncode(txt);
+                                                altText = HttpUtility.HtmlEncode(altText);
+
+                                                string style = _PollAnswersStyle;
+                                                if (txt.ToLower().Contains(".gif") || txt.ToLower().Contains(".jpg") || txt.ToLower().Contains(".png"))
+                                                {
+                                                    string txtLine2 = "";
+                                                    if (txt.Contains("|"))
+                                                    {
+                                                        int p2 = txt.IndexOf("|");
+                                                        txtLine2 = "<br/>" + txt.Substring(0, p2);
+                                                        txt = txt.Substring(p2 + 1);
+                                                        //I am not sure whether this is still necessary - it was a bug workaround once
+                                                        p2 = txt.IndexOf("~");
+                                                        if (p2 > 0)
+                                                            txt = txt.Substring(0, p2);
+                                                    }
+                                                    style = "max-width:" + googleChartImageWidth + "px;" + style;
+                                                    txt = "<img style='" + style + "' src='" + txt + "' />";
+                                                    if (!String.IsNullOrEmpty(txtLine2))
+                                                        txt += "<span style='" + style + "'>" + txtLine2 + "</span>";
+                                                    style = "";
+                                                }
+
+                                                lit += "<tr><td class=AEQPbar width=83% VALIGN=middle style='padding-top:5px;" + style + "'>" + txt + altText + "<br/>";
+                                                
+                                                int bw = 67;
+                                                if (_SuppressVotePercent)
+                                                    bw = 94;
+                                                if (_BarWidth > 0)
+                                                    bw = _BarWidth;
+
+                                                if (!String.IsNullOrEmpty(_ResultBarBackground))
+                                                {
+                                                    lit += "<table cellpadding=0><tr>";
+                                                    lit += "<td style='background-color:" + _ResultBarBackground + ";width:" + pct * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "'></td>";
+                                                    lit += "<td style='background-color:" + _ResultBarBackgroundPad + ";width:" + (100 - pct) * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "'></td>";
+                                                    lit += "</tr></table></td>";
+                                                }
+                                                else
+                                                {
+                                                    lit += "<img src='" + bar + "' style='width:" + pct * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "' border='0' vspace=1>";
+                                                    lit += "<img src='" + barpad + "' style='width:" + (100 - pct) * _PollWidth * bw / 10000 + "px' height='" + _ResultBarHeight + "' border='0' vspace=1></td>";
+                                                }
+                                                if (!_SuppressVotePercent)
+                                                {
+                                                    lit = lit + "<td class=AEQPresult VALIGN=bottom WIDTH=9% ALIGN=RIGHT style='color:#008000;" + _PollAnswersStyle + "'>" + pctString + "%</td>";
+                                                    lit = lit + "<td class=AEQPresult VALIGN=bottom WIDTH=8% ALIGN=RIGHT style='color:#00B000;" + _PollAnswersStyle + "'>(" + val + ")</td>";
+                                                }
+                                                lit += "</tr>"; 
+                                            }
+                                        }
+                                        lit += "</table></div>";
+                                    }
+                                }
+
+                                if (!_SuppressNbrVotes)
+                                    lit = lit + "<br><span class=AEQPtotal>" + TotalVotes + ": " + votes + "</span>";
+
+                                if (resetLog)
+                                {
+                                    SPQuery q = new SPQuery();
+                                    q.Query = "<Where><Eq><FieldRef Name='PollID' /><Value Type='Number'>" + item.ID + "</Value></Eq></Where>";
+                                    SPListItemCollection origItems1 = logList.GetItems(q);
+                                    int nbrItems = origItems1.Count;
+                                    lit += "&nbsp;|&nbsp;Logs=" + nbrItems;
+                                    if (nbrItems > 0)
+                                        lit = lit + "&nbsp;..<a ONCLICK=\"javascript:__doPostBack('__AEResetLog', '" + item.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" href='#'><b>Reset Log</b></a>";
+                                }
+
+                                nbrPolls = nbrPolls + 1;
+                            }//result ID and response check
+                        }// if date check
+
+                        //exit if poll found
+                        if ((nbrPolls >= _NbrOfPastPolls) || isMatch)
+                            break;
+                    }// if poll ID check
+                }//foreach item
+
+                if (resetLog)
+                    lit += "<p style='margin-top:10px;border-top:1px solid #999999'>QuickPollsLog Items: " + logList.ItemCount + "</p>";
             }
+            catch (Exception e)
+            {
+                lit = lit + "<b>QuickPolls</b> List Error:" + e.Message;
+                if (trace)
+                    dmp +="<li>" + e.StackTrace;
+            }
+
+            if (!String.IsNullOrEmpty(_CSSfile))
+                writer.Write("<style>"+_CSSfile+"</style>");
+            writer.Write(lit);
+            if (trace)
+                writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em'>" + dmp + "</ul>");
         }
     }
 }
