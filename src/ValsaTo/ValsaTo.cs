@@ -123,7 +123,7 @@ namespace ValsaTo
 
             editorArray.Add(editor);
 
-            return new EditorPartCollection((ICollection)editorArray);
+            return new EditorPartCollection(editorArray);
         }
 
         protected override void CreateChildControls()
@@ -447,16 +447,11 @@ namespace ValsaTo
                                         lit += "&nbsp;|&nbsp;<span style='color:red'>Expired: " + ynExpires.ToShortDateString() + "</span>";
                                 }
 
-                                char[] text_and_n = new char[2];
-                                text_and_n[0] = ';';
-                                text_and_n[1] = '\n';
-                                char[] separator = text_and_n;
+                                char[] separator = { ';', '\n' };
 
                                 string[] text = ynAnswers.Split(separator);
                                 string[] textExtra = ynAnswersExtra.Split(separator);
-                                char[] text_semi = new char[1];
-                                text_semi[0] = ';';
-                                string[] answers = ynResponse.Split(text_semi);
+                                string[] answers = ynResponse.Split(';');
                                 int votes = 0;
                                 ArrayList arr = new ArrayList();
 
@@ -529,7 +524,7 @@ namespace ValsaTo
                                                 if (val > maxVal)
                                                     maxVal = val;
                                                 chd = chd + val;
-                                                var pct = (float)(votes > 0 ? val * 100.0f / votes : 0);
+                                                var pct = votes > 0 ? val * 100.0f / votes : 0;
                                                 if (trace)
                                                     dmp +="<br>Percent=" + pct;
                                                 if (_PieChartLabels.Contains("%"))
