@@ -35,7 +35,7 @@ namespace ValsaTo
         private SPWeb myWeb;
         private SPList logList;
         private SPSite mySite;
-        private bool checkRootSite;
+        private bool siteScope;
 
         private String quickPollListName = "";
         private bool resetLog = false;
@@ -174,11 +174,11 @@ namespace ValsaTo
             if (trace)
                 dmp += "<li><b>PRERENDER</b>";
 
-            checkRootSite = false;
+            siteScope = false;
             quickPollListName = _ListName;
             if (quickPollListName.EndsWith("/scope=site"))
             {
-                checkRootSite = true;
+                siteScope = true;
                 quickPollListName = quickPollListName.Replace("/scope=site", "");
             }
 
@@ -194,7 +194,7 @@ namespace ValsaTo
             else
             {
                 mySite = SPContext.Current.Site;
-                if (checkRootSite)
+                if (siteScope)
                     myWeb = mySite.OpenWeb(SPContext.Current.Web.ID);
                 else
                     myWeb = mySite.RootWeb;
@@ -244,7 +244,7 @@ namespace ValsaTo
         override protected void OnUnload(EventArgs e)
         {
             //the context's site and its root web belong to SharePoint; what OnPreRender opened is released here
-            if (myWeb != null && (checkRootSite || mySite != SPContext.Current.Site))
+            if (myWeb != null && (siteScope || mySite != SPContext.Current.Site))
                 myWeb.Dispose();
             if (mySite != null && mySite != SPContext.Current.Site)
                 mySite.Dispose();
@@ -275,7 +275,7 @@ namespace ValsaTo
             int _Precision = 1;
             int _BarWidth = 0;
             String http = "https";
-            String googleChartImageWidth = "64";
+            String imageWidth = "64";
             String _PieChartBackground = "";
 
             String TotalVotes = "Total Votes";
@@ -326,7 +326,7 @@ namespace ValsaTo
                         _BarWidth = int.Parse(val);
                         break;
                     case "imagewidth":
-                        googleChartImageWidth = val;
+                        imageWidth = val;
                         break;
                     case "ssl":
                         if (val == "0")
@@ -451,7 +451,7 @@ namespace ValsaTo
 
                                 string[] text = ynAnswers.Split(separator);
                                 string[] textExtra = ynAnswersExtra.Split(separator);
-                                string[] answers = ynResponse.Split(';');
+                                string[] responses = ynResponse.Split(';');
                                 int votes = 0;
                                 ArrayList arr = new ArrayList();
 
@@ -461,8 +461,8 @@ namespace ValsaTo
                                     if (text[i] != string.Empty)
                                     {
                                         string line = "0";
-                                        if (i < answers.Length)
-                                            line = answers[i];
+                                        if (i < responses.Length)
+                                            line = responses[i];
                                         line = string.Format("{0:00000}", int.Parse(line));
                                         line = line + ":" + text[i];
                                         if (!String.IsNullOrEmpty(ynAnswersExtra))
@@ -505,7 +505,7 @@ namespace ValsaTo
                                     if (_PieChart)
                                     {
                                         //build the chart
-                                        string chd = "?chs=" + _PollWidth + "x" + (answers.Length * 18 + _PollWidth / 2) + "&cht=p&chts=000000,12&chd=t:";
+                                        string chd = "?chs=" + _PollWidth + "x" + (responses.Length * 18 + _PollWidth / 2) + "&cht=p&chts=000000,12&chd=t:";
                                         string labels = "";
 
                                         var maxVal = 0;
@@ -567,8 +567,8 @@ namespace ValsaTo
                                             }
                                         }
 
-                                        string v = ConfigurationSettings.AppSettings["AEQP_Piechart"];
-                                        lit += "<img src='" + http + "://chart.googleapis.com/chart" + chd + v + "' alt='Poll result chart' /><br/>";
+                                        string pieChartParameters = ConfigurationSettings.AppSettings["AEQP_Piechart"];
+                                        lit += "<img src='" + http + "://chart.googleapis.com/chart" + chd + pieChartParameters + "' alt='Poll result chart' /><br/>";
                                     }
                                     else
                                     {
@@ -634,7 +634,7 @@ namespace ValsaTo
                                                         if (p2 > 0)
                                                             txt = txt.Substring(0, p2);
                                                     }
-                                                    style = "max-width:" + googleChartImageWidth + "px;" + style;
+                                                    style = "max-width:" + imageWidth + "px;" + style;
                                                     txt = "<img style='" + style + "' src='" + txt + "' />";
                                                     if (!String.IsNullOrEmpty(txtLine2))
                                                         txt += "<span style='" + style + "'>" + txtLine2 + "</span>";
@@ -680,8 +680,8 @@ namespace ValsaTo
                                 {
                                     SPQuery q = new SPQuery();
                                     q.Query = "<Where><Eq><FieldRef Name='PollID' /><Value Type='Number'>" + item.ID + "</Value></Eq></Where>";
-                                    SPListItemCollection origItems1 = logList.GetItems(q);
-                                    int nbrItems = origItems1.Count;
+                                    SPListItemCollection logItems = logList.GetItems(q);
+                                    int nbrItems = logItems.Count;
                                     lit += "&nbsp;|&nbsp;Logs=" + nbrItems;
                                     if (nbrItems > 0)
                                         lit = lit + "&nbsp;..<a ONCLICK=\"javascript:__doPostBack('__AEResetLog', '" + item.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" href='#'><b>Reset Log</b></a>";
